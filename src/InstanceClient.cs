@@ -117,29 +117,29 @@ internal sealed class InstanceClient {
     }
     
     // Delete a callback for a given event code.
-    public void RemoveCallback(EventCode eventCode) {
+    public void DeleteCallback(EventCode eventCode) {
         if (callbacks.ContainsKey(eventCode))
             callbacks.Remove(eventCode);
     }
     
     // Remove all callbacks from the callback registry.
-    public void ClearCallbacks() {
+    public void ResetCallbacks() {
         callbacks.Clear();
     }
 
     // Associate a game object with the connection.
-    public void AddMessageTarget(GameObject gameObject) {
+    public void AddListener(GameObject gameObject) {
         // Duplicates are allowed, and an object added twice receives each message twice.
         associatedObjects.Add(gameObject);
     }
     
     // Clear all associated objects.
-    public void ClearMessageTargets() {
+    public void ClearListeners() {
         associatedObjects.Clear();
     }
     
     // Disassociate a single game object from the connection.
-    public bool RemoveMessageTarget(GameObject gameObject) {
+    public bool RemoveListener(GameObject gameObject) {
         return associatedObjects.Remove(gameObject);
     }
     
@@ -178,7 +178,7 @@ internal sealed class InstanceClient {
     // Parameters:
     // 	node - Node ID. Can be null.
     // 	game - Game offered. Can be null.
-    public int RequestInstanceList(string node, string game) {
+    public int ListInstances(string node, string game) {
         ThrowIfNotConnected();
         // The returned ID is sent as <reqid>; compare it with ServerEvent.RequestId to match
         // replies.
@@ -209,7 +209,7 @@ internal sealed class InstanceClient {
     }
 
     // Query uZone for a list of game types.
-    public int RequestTypeList() {
+    public int ListInstanceTypes() {
         ThrowIfNotConnected();
         int id = getReqId();
         StringWriter stringWriter = new StringWriter();
@@ -227,7 +227,7 @@ internal sealed class InstanceClient {
     
     // Query uZone for a list of nodes.
     // ReSharper disable once UnusedMember.Global
-    public int RequestNodeList(string game) {
+    public int ListAvailableNodes(string game) {
         ThrowIfNotConnected();
         int id = getReqId();
         StringWriter stringWriter = new StringWriter();
@@ -272,7 +272,7 @@ internal sealed class InstanceClient {
     }
     
     // Start a game instance on the uZone server.
-    public int StartGame(String type, String node, List<string> args) {
+    public int StartGameInstance(String type, String node, List<string> args) {
         ThrowIfNotConnected();
             
         int id = getReqId();
@@ -313,7 +313,7 @@ internal sealed class InstanceClient {
     }
 
     // Stop an existing game instance.
-    public int StopGame(string id, string node) {
+    public int StopInstance(string id, string node) {
         ThrowIfNotConnected();
         int requestId = getReqId();
         StringWriter stringWriter = new StringWriter();
@@ -360,7 +360,7 @@ internal sealed class InstanceClient {
     }
     
     // Process the receive queue and fire callbacks in the order received.
-    public void ProcessMessages() {
+    public void LookForCallback() {
         // Queued events are delivered on the calling thread. Unity's SendMessage needs the main
         // thread, so call this from an Update loop.
         if (connection != null) {

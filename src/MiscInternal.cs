@@ -340,13 +340,13 @@ internal  static class MessageHelper {
     }
     
     // Check to see if a string contains a valid uZone address.
-    public static bool IsIpAddress(string api) {
+    public static bool IsNodeIdCorrect(string api) {
         Regex rgx = new Regex(@"\b(?:\d{1,10}\.){2}\d{1,10}\b");
         return  rgx.IsMatch(api);
     }
     
     // Check to see if a string contains a valid uZone address
-    public static bool IsIpEndpoint(string api) {
+    public static bool IsInstanceIdCorrect(string api) {
         Regex rgx = new Regex(@"\b(?:\d{1,10}\.){2}\d{1,10}\:(\d{1,10}\.){2}\d{1,10}\b");
         return  rgx.IsMatch(api);
     }
@@ -645,13 +645,13 @@ internal sealed class ServerEvent {
     /// 0 when the message had no valid reqid.
     /// </summary>
     public int RequestId;
-    public Object Data;
+    public object Data;
     public ServerEvent() { }
-    public ServerEvent(EventCode t, Object d) {
+    public ServerEvent(EventCode t, object d) {
         Event = t;
         Data = d;
     }
-    public ServerEvent(EventCode t, Object d, int r) {
+    public ServerEvent(EventCode t, object d, int r) {
         Event = t;
         Data = d;
         RequestId = r;

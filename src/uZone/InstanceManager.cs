@@ -46,12 +46,12 @@ namespace uZone
         /// </summary>
         public static bool isConnected
         {
-            get { return Client.isConnected(); }
+            get { return Client.IsConnected(); }
         }
 
         public static bool isListening
         {
-            get { return Client.isListening(); }
+            get { return Client.IsListening(); }
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace uZone
         public static void Disconnect()
         {
             /// Check connection is not null and is connected
-            if (InstanceManager.Client != null && InstanceManager.Client.isConnected())
+            if (InstanceManager.Client != null && InstanceManager.Client.IsConnected())
             {
                 // Does nothing before Initialise or when already disconnected, so it can be called
                 // during shutdown without a check.

@@ -43,7 +43,7 @@ namespace uZone
 			/// </summary>
 			public static bool isConnected {
 				get {
-					return connection.IsConnected();
+					return connection.IsSocketConnected();
 				}
 			}
 
@@ -60,11 +60,11 @@ namespace uZone
 				/// should be tunneled. 
 				if (message != null)
 				{
-					StartupArgs connInfo = MessageHelper.ParseServerConnectionArgs(message);
-					SetInstanceId(connInfo.instanceId);
-					id = connInfo.requestId;
-					nodePort = connInfo.managerPort;
-					SetGameServerPort(connInfo.gameServerPort);
+					StartupArgs connInfo = MessageHelper.ParseStartInfo(message);
+					SetInstanceId(connInfo.Id);
+					id = connInfo.ReqId;
+					nodePort = connInfo.Port2;
+					SetGameServerPort(connInfo.ExternalPort);
 				} // if
 
 				/// Retrieve command line arguments
@@ -96,7 +96,7 @@ namespace uZone
 
 			internal static void SendStopping()
 			{
-				if (connection != null && connection.IsConnected())
+				if (connection != null && connection.IsSocketConnected())
 				{
 					// Carries the instance and request IDs the node supplied at startup so it can
 					// match this stop to its launch.
@@ -109,7 +109,7 @@ namespace uZone
 			{
 				if (connection != null)
 				{
-					connection.LookForCallback();
+					connection.DispatchMessages();
 				}
 			}
 				
@@ -216,15 +216,15 @@ namespace uZone
 				EventCallback callback;
 				// The callback runs first, so any code it handles still reaches listeners
 				// afterwards.
-				if (callbacks.TryGetValue(eventArgs.eventCode,
+				if (callbacks.TryGetValue(eventArgs.Event,
 					out callback))
 				{
 					/// Delegate exists
-					callback(eventArgs.eventArg);
+					callback(eventArgs.Data);
 				}
 
 				string message = "";
-				switch (eventArgs.eventCode)
+				switch (eventArgs.Event)
 				{
 					case EventCode.UzoneConnected: {
 						message = "uZone_OnConnected";
@@ -251,11 +251,11 @@ namespace uZone
 				foreach (GameObject item in gameObjectListeners_)
 				{
 					// Listeners without a matching method are skipped instead of raising an error.
-					item.SendMessage(message, eventArgs.eventArg,
+					item.SendMessage(message, eventArgs.Data,
 						SendMessageOptions.DontRequireReceiver);
 				} // foreach
 
-				if (eventArgs.eventCode == EventCode.UzoneTerminate) {
+				if (eventArgs.Event == EventCode.UzoneTerminate) {
 					// Listeners get uZone_OnTerminate before the quit request, giving them a
 					// chance to clean up first.
 					Application.Quit();
