@@ -111,7 +111,7 @@ public class InstanceManagerTests {
     }
 
     [Fact]
-    public void ListsTypesNodesAndInstances() {
+    public void ListsTypesNodesAndInstancesAndStopsByFilter() {
         Connect();
         InstanceManager.ListInstanceTypes();
         Assert.Equal(new List<string> { "pong", "chess" }, recorder.Await("UzoneInstanceTypeList"));
@@ -126,6 +126,11 @@ public class InstanceManagerTests {
         Assert.Equal(chess.id, Assert.Single((List<GameInstance>) recorder.Await("UzoneInstanceList")).id);
         InstanceManager.ListInstances("pong");
         Assert.Equal(pong.id, Assert.Single((List<GameInstance>) recorder.Await("UzoneInstanceList")).id);
+
+        InstanceManager.StopGameTypeInstances("chess");
+        Assert.Equal(chess.id, recorder.Await("UzoneInstanceStopped"));
+        InstanceManager.StopAllInstances();
+        Assert.Equal(pong.id, recorder.Await("UzoneInstanceStopped"));
     }
 
     [Fact]
