@@ -78,7 +78,7 @@ internal sealed class InstanceClient {
                 clientId = id;
             }
             // Construct and send registration message.
-            string idTag = clientId != null ? $"<id>{clientId}</id>" : "";
+            string idTag = !string.IsNullOrEmpty(clientId) ? $"<id>{clientId}</id>" : "";
             string message = $"<register>{idTag}</register>";
             SendRaw(message);
         };
@@ -429,7 +429,7 @@ internal sealed class InstanceClient {
                 return;
         }
         
-        foreach (GameObject obj in associatedObjects) {
+        foreach (GameObject obj in associatedObjects.ToArray()) {
             // Objects without a matching method are passed over instead of raising an error.
             obj.SendMessage(message_type, message.Data, SendMessageOptions.DontRequireReceiver);
         }

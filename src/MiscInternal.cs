@@ -115,7 +115,6 @@ internal  static class MessageHelper {
                     // Data holds the inner markup of <registered> as a string. InstanceClient
                     // stores it as the client ID.
                     message.Data = xml.ReadInnerXml();
-                    xml.Skip();
                     break;
                 default:
                     // Badly formatted message body.
@@ -168,6 +167,7 @@ internal  static class MessageHelper {
                     xml.ReadToFollowing("node");
                     message.Data = ParseNode(xml.ReadSubtree());
                     xml.Skip();
+                    xml.ReadEndElement();
                     break;
                 case "started":
                     message.Event = EventCode.UzoneInstanceStarted;
@@ -177,6 +177,7 @@ internal  static class MessageHelper {
                     message.Data = ParseInstance(xml.ReadSubtree());
                     ((GameInstance) message.Data).SetRequestId(message.RequestId);
                     xml.Skip();
+                    xml.ReadEndElement();
                     break;
                 case "stopped":
                     message.Event = EventCode.UzoneInstanceStopped;
@@ -448,6 +449,7 @@ internal sealed class ServerConnection {
     public void Connect() {
         // A fresh socket is created per Connect, since a closed socket cannot be reopened. The
         // callbacks use this field, not the state object passed in.
+        activeSocket?.Close();
         activeSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         // A literal IP skips name resolution; anything else is resolved as a host name by
         // BeginConnect.
@@ -477,9 +479,9 @@ internal sealed class ServerConnection {
     
     // Disconnect and close the client connection.
     public void Disconnect() {
+        isReceiving = false;
         if (IsSocketConnected()) {
             try {
-                isReceiving = false;
                 activeSocket.Shutdown(SocketShutdown.Both);
                 activeSocket.Close();
             } catch (Exception e) {
@@ -487,6 +489,9 @@ internal sealed class ServerConnection {
                 Debug.LogError("Forcing disconnect");
                 activeSocket = null;
             }
+        } else if (activeSocket != null) {
+            // A socket that failed is no longer connected, but it is still open.
+            activeSocket.Close();
         }
         // Queued even when no socket was connected, so the owner gets UzoneDisconnected at its
         // next dispatch.
@@ -534,7 +539,8 @@ internal sealed class ServerConnection {
                         activeSocket.BeginReceive(state.Buffer, state.BytesReceived, 2 - state.BytesReceived, 0, ReceivedMessage, state);
                     }
                 } else if (state.ExpectedSize > 0) {
-                    state.Content.Append(Encoding.UTF8.GetString(state.Buffer, 0, bytesRead));
+                    char[] chars = new char[bytesRead];
+                    state.Content.Append(chars, 0, state.Decoder.GetChars(state.Buffer, 0, bytesRead, chars, 0));
                     if (state.BytesReceived < state.ExpectedSize) {
                         int read = state.ExpectedSize - state.BytesReceived > MaxBufferSize ? MaxBufferSize : state.ExpectedSize - state.BytesReceived;
                         activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceivedMessage, state);
@@ -636,6 +642,10 @@ internal sealed class ReceiveState {
     public int ExpectedSize = -1;
     public int BytesReceived = 0;
     public StringBuilder Content = new StringBuilder();
+    /// <summary>
+    /// Keeps the bytes of a character that a read cut off until the next read completes it.
+    /// </summary>
+    public Decoder Decoder = Encoding.UTF8.GetDecoder();
 }
 
 // Class to represent a received message.
@@ -657,6 +667,6 @@ internal sealed class ServerEvent {
         RequestId = r;
     }
     public override string ToString() {
-        return Data.ToString();
+        return Data?.ToString() ?? "";
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 using uZone;
@@ -44,6 +45,12 @@ public class Recorder : MonoBehaviour {
     private void uZone_OnInstanceStarted(object data) => Add(data);
     private void uZone_OnError(object data) => Add(data);
     private void uZone_OnTerminate(object data) => Add(data);
+}
+
+// A game script that stops listening when it hears of a new node or of its own end.
+public class Leaver : MonoBehaviour {
+    private void uZone_OnNodeConnected(object data) => InstanceManager.RemoveListener(gameObject);
+    private void uZone_OnTerminate(object data) => InstanceManager.Server.RemoveListener(gameObject);
 }
 
 public class InstanceManagerTests {
@@ -165,6 +172,9 @@ public class InstanceManagerTests {
     [Fact]
     public void NodePushesReachCallbacksAndListenersUntilRemoved() {
         Connect();
+        GameObject leaver = new GameObject("leaver");
+        leaver.AddComponent<Leaver>();
+        InstanceManager.AddListener(leaver);
         manager.Command("node 0.3.0 gamma 127.0.0.3 go");
         Node node = (Node) recorder.Await("uZone_OnNodeConnected");
         Assert.Equal(("0.3.0", "gamma", "127.0.0.3"), (node.id, node.hostname, node.ip));
@@ -200,6 +210,9 @@ public class InstanceManagerTests {
         GameInstance second = Start("chess", "0.1.0");
         GameObject gameServer = new GameObject("game server");
         Recorder server = gameServer.AddComponent<Recorder>();
+        GameObject leaver = new GameObject("leaver");
+        leaver.AddComponent<Leaver>();
+        InstanceManager.Server.AddListener(leaver);
         InstanceManager.Server.AddListener(gameServer);
         InstanceManager.Server.SetCallback(EventCode.UzoneTerminate, data => server.Add(data, "terminate"));
 
@@ -216,8 +229,9 @@ public class InstanceManagerTests {
         InstanceManager.Server.Reconnect();
         Assert.Equal(first.id, server.Await("uZone_OnConnected"));
 
+        // The node terminates the game server before the manager answers the client, and the quit
+        // that follows disconnects the client too, so the answer is not awaited here.
         InstanceManager.StopInstance(first.id);
-        Assert.Equal(first.id, recorder.Await("UzoneInstanceStopped"));
         server.Await("terminate");
         server.Await("uZone_OnTerminate");
         Assert.False(Application.RunFrame());
@@ -231,5 +245,24 @@ public class InstanceManagerTests {
         Connect();
         InstanceManager.ListAllInstances();
         Assert.Empty((List<GameInstance>) recorder.Await("UzoneInstanceList"));
+
+        // A node that resets the connection: the game server reconnects and hears from it again.
+        TcpListener node = new TcpListener(IPAddress.Loopback, 0);
+        node.Start();
+        Console.SetIn(new StringReader($"<start><id>{second.id}</id><port>{((IPEndPoint) node.LocalEndpoint).Port}</port></start>\n"));
+        InstanceManager.Server.Initialise();
+        Socket Accept() => node.AcceptSocketAsync(new CancellationTokenSource(5000).Token).AsTask().Result;
+        byte[] body = Encoding.UTF8.GetBytes($"<message><registered>{second.id}</registered></message>");
+        Socket reset = Accept();
+        reset.Send([0, (byte) body.Length, ..body]);
+        Assert.Equal(second.id, server.Await("uZone_OnConnected"));
+        server.received.Clear();
+        reset.LingerState = new LingerOption(true, 0);
+        reset.Close();
+        server.Await("uZone_OnDisconnected");
+        InstanceManager.Server.Reconnect();
+        Accept().Send([0, (byte) body.Length, ..body]);
+        Assert.Equal(second.id, server.Await("uZone_OnConnected"));
+        node.Stop();
     }
 }

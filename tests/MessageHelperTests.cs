@@ -63,9 +63,8 @@ public class MessageHelperTests {
 
     [Fact]
     public void MessagesFromTheNodeRegisterAndTerminate() {
-        ServerEvent registered = MessageHelper.Parse("<message><registered>0.1.0:0.7.0</registered></message>");
-        Assert.Equal(EventCode.UzoneConnected, registered.Event);
-        Assert.Equal("0.1.0:0.7.0", registered.Data);
+        ServerEvent registered = MessageHelper.Parse("<message><registered>0.1.0:0.7.0</registered><reqid>4</reqid></message>");
+        Assert.Equal((EventCode.UzoneConnected, "0.1.0:0.7.0", 4), (registered.Event, registered.Data, registered.RequestId));
         Assert.Equal(EventCode.UzoneTerminate, MessageHelper.Parse("<message><terminate/></message>").Event);
     }
 

@@ -248,7 +248,7 @@ namespace uZone
 					}
 				}
 
-				foreach (GameObject item in gameObjectListeners_)
+				foreach (GameObject item in gameObjectListeners_.ToArray())
 				{
 					// Listeners without a matching method are skipped instead of raising an error.
 					item.SendMessage(message, eventArgs.Data,
