@@ -313,7 +313,7 @@ internal sealed class InstanceClient {
     }
 
     // Stop an existing game instance.
-    public int StopInstance(string id, string node) {
+    public int StopInstance(string game, string node) {
         ThrowIfNotConnected();
         int requestId = getReqId();
         StringWriter stringWriter = new StringWriter();
@@ -321,9 +321,9 @@ internal sealed class InstanceClient {
         xmlTextWriter.WriteStartElement("stop_game");
         // Either filter may be null and is then omitted. StopInstance stops by instance ID
         // instead.
-        if (id != null) {
+        if (game != null) {
             xmlTextWriter.WriteStartElement("game");
-            xmlTextWriter.WriteString(id);
+            xmlTextWriter.WriteString(game);
             xmlTextWriter.WriteEndElement();
         }
         if (node != null) {

@@ -15,7 +15,7 @@ using UnityEngine;
 
 // Start parameters handed to a game instance.
 internal sealed class StartupArgs {
-    public int Port2;
+    public int NodePort;
     public string Id;
     public int ReqId;
     public int ExternalPort;
@@ -25,14 +25,14 @@ internal sealed class StartupArgs {
     /// present.
     /// </summary>
     internal StartupArgs() {
-        Port2 = 0;
+        NodePort = 0;
         ReqId = 0;
         Id = "";
         ExternalPort = 0;
     }
 
     internal StartupArgs(int port, int reqId, string id, int externalPort) {
-        Port2 = port;
+        NodePort = port;
         ReqId = reqId;
         Id = id;
         ExternalPort = externalPort;
@@ -191,35 +191,35 @@ internal  static class MessageHelper {
                     // example, <available_types><a/><b/></available_types> gives ["a", "b"]. One
                     // Read per child expects empty child elements.
                     xml.Read();
-                    List<string> typeType = new List<string>();
+                    List<string> types = new List<string>();
                     while (xml.IsStartElement()) {
-                        typeType.Add(xml.Name);
+                        types.Add(xml.Name);
                         xml.Read();
                     }
-                    message.Data = typeType;
+                    message.Data = types;
                     xml.Skip();
                     break;
                 case "node_list":
                     message.Event = EventCode.UzoneNodeList;
-                    List<Node> nodeType = new List<Node>();
+                    List<Node> nodes = new List<Node>();
                     // ReadToFollowing searches to the end of the document, not just inside
                     // <node_list>. Every later <node> is collected, and the outer loop then stops
                     // at end of input.
                     while (xml.ReadToFollowing("node")) {
-                        nodeType.Add(ParseNode(xml.ReadSubtree()));
+                        nodes.Add(ParseNode(xml.ReadSubtree()));
                     }
-                    message.Data = nodeType;
+                    message.Data = nodes;
                     break;
                 case "instance_list":
                     message.Event = EventCode.UzoneInstanceList;
-                    List<GameInstance> instanceType = new List<GameInstance>();
+                    List<GameInstance> instances = new List<GameInstance>();
                     // As with node_list, this collects every <instance> up to the end of the
                     // document.
                     while (xml.ReadToFollowing("instance")) {
-                        instanceType.Add(ParseInstance(xml.ReadSubtree()));
+                        instances.Add(ParseInstance(xml.ReadSubtree()));
                     }
 
-                    message.Data = instanceType;
+                    message.Data = instances;
                     break;
                 case "error":
                     message.Event = EventCode.UzoneError;
@@ -341,20 +341,20 @@ internal  static class MessageHelper {
     }
     
     // Check to see if a string contains a valid uZone address.
-    public static bool IsNodeIdCorrect(string api) {
+    public static bool IsNodeIdCorrect(string id) {
         Regex rgx = new Regex(@"\b(?:\d{1,10}\.){2}\d{1,10}\b");
-        return  rgx.IsMatch(api);
+        return  rgx.IsMatch(id);
     }
     
     // Check to see if a string contains a valid uZone address
-    public static bool IsInstanceIdCorrect(string api) {
+    public static bool IsInstanceIdCorrect(string id) {
         Regex rgx = new Regex(@"\b(?:\d{1,10}\.){2}\d{1,10}\:(\d{1,10}\.){2}\d{1,10}\b");
-        return  rgx.IsMatch(api);
+        return  rgx.IsMatch(id);
     }
 
     // Decode the start parameters of a game instance from a `<start>` tag.
-    public static StartupArgs ParseStartInfo(string instanceName) {
-        using (XmlReader xml = XmlReader.Create(new StringReader(instanceName))) {
+    public static StartupArgs ParseStartInfo(string startInfo) {
+        using (XmlReader xml = XmlReader.Create(new StringReader(startInfo))) {
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             
@@ -376,7 +376,7 @@ internal  static class MessageHelper {
                         message.Id = xml.ReadElementContentAsString();
                         break;
                     case "port":
-                        message.Port2 = xml.ReadElementContentAsInt();
+                        message.NodePort = xml.ReadElementContentAsInt();
                         break;
                     case "external_port":
                         message.ExternalPort = xml.ReadElementContentAsInt();
@@ -506,7 +506,7 @@ internal sealed class ServerConnection {
             try {
                 // Every message starts with a 2-byte length header, so the first read asks for
                 // exactly 2 bytes.
-                activeSocket.BeginReceive(state.Buffer, 0, 2, 0, ReceivedMessage, state);
+                activeSocket.BeginReceive(state.Buffer, 0, 2, 0, ReceiveCallback, state);
             } catch (Exception e) {
                 Debug.LogError("Error occurred while trying to listen to incoming traffic: " + e);
                 Disconnect();
@@ -515,7 +515,7 @@ internal sealed class ServerConnection {
     }
     
     // Callback for when a segment of data is received.
-    private void ReceivedMessage(IAsyncResult ar) {
+    private void ReceiveCallback(IAsyncResult ar) {
         try {
             ReceiveState state = (ReceiveState) ar.AsyncState;
             // ExpectedSize -1 means the header is still being read. After that, BytesReceived
@@ -533,24 +533,24 @@ internal sealed class ServerConnection {
                         state.BytesReceived = 0;
                         // Determine 'optimal' next read: read 1024 bytes at the time until we get far from "ExpectedSize"
                         int read = state.ExpectedSize < MaxBufferSize ? state.ExpectedSize : MaxBufferSize;
-                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceivedMessage, state);
+                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceiveCallback, state);
                     } else {
                         // Only one header byte arrived, so the second is read into the next slot.
-                        activeSocket.BeginReceive(state.Buffer, state.BytesReceived, 2 - state.BytesReceived, 0, ReceivedMessage, state);
+                        activeSocket.BeginReceive(state.Buffer, state.BytesReceived, 2 - state.BytesReceived, 0, ReceiveCallback, state);
                     }
                 } else if (state.ExpectedSize > 0) {
                     char[] chars = new char[bytesRead];
                     state.Content.Append(chars, 0, state.Decoder.GetChars(state.Buffer, 0, bytesRead, chars, 0));
                     if (state.BytesReceived < state.ExpectedSize) {
                         int read = state.ExpectedSize - state.BytesReceived > MaxBufferSize ? MaxBufferSize : state.ExpectedSize - state.BytesReceived;
-                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceivedMessage, state);
+                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceiveCallback, state);
                     } else {
                         // The body is complete: parse it, queue it, then restart with a fresh
                         // state so Content does not carry over.
                         ServerEvent message = MessageHelper.Parse(state.Content.ToString());
                         Enqueue(message);
                         ReceiveState nextState = new ReceiveState();
-                        activeSocket.BeginReceive(nextState.Buffer, 0, 2, 0, ReceivedMessage, nextState);
+                        activeSocket.BeginReceive(nextState.Buffer, 0, 2, 0, ReceiveCallback, nextState);
                     }
                 } else {
                     Debug.Log("Connection shutdown by uZone.");
@@ -578,21 +578,21 @@ internal sealed class ServerConnection {
     // Send a message to the server, prefixed with its two-byte length.
     public void Send(string message) {
         byte[] body = Encoding.UTF8.GetBytes(message);
-        byte[] header = new byte[body.Length + 2];
+        byte[] packet = new byte[body.Length + 2];
         // The first two bytes hold the body length in big-endian order, for example 300 bytes
         // gives 0x01 0x2C. The length must fit in 16 bits to match the receiver.
-        header[0] = (byte) (body.Length / 256);
-        header[1] = (byte) body.Length;
-        Array.Copy(body, 0, header, 2, body.Length);
+        packet[0] = (byte) (body.Length / 256);
+        packet[1] = (byte) body.Length;
+        Array.Copy(body, 0, packet, 2, body.Length);
         try {
-            activeSocket.BeginSend(header, 0, header.Length, 0, SendMessageAsync, activeSocket);
+            activeSocket.BeginSend(packet, 0, packet.Length, 0, SendCallback, activeSocket);
         } catch (Exception e) {
             Debug.LogError("Exception caught trying to send data: " + e);
             Debug.LogError("Request disposed");
         }
     }
 
-    private void SendMessageAsync(IAsyncResult ar) {
+    private void SendCallback(IAsyncResult ar) {
         try {
             activeSocket.EndSend(ar);
         } catch (Exception e) {
@@ -616,7 +616,7 @@ internal sealed class ServerConnection {
         }
     }
     
-    // Queue incoming messages from threaded Received().
+    // Queue incoming messages from threaded ReceiveCallback().
     private void Enqueue(ServerEvent message) {
         queueLock.EnterWriteLock();
         try {

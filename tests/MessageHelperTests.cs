@@ -82,7 +82,7 @@ public class MessageHelperTests {
     public void StartLineGivesInstancePortsAndRequest() {
         StartupArgs args = MessageHelper.ParseStartInfo(
             "<start><id>0.1.0:0.7.0</id><port>7001</port><external_port>7100</external_port><reqid>9</reqid></start>");
-        Assert.Equal(("0.1.0:0.7.0", 7001, 7100, 9), (args.Id, args.Port2, args.ExternalPort, args.ReqId));
+        Assert.Equal(("0.1.0:0.7.0", 7001, 7100, 9), (args.Id, args.NodePort, args.ExternalPort, args.ReqId));
         Assert.Throws<ArgumentException>(() => MessageHelper.ParseStartInfo("<begin/>"));
     }
 }

@@ -19,7 +19,7 @@ namespace uZone
 			/// Stays 0 if stdin gives no startup line, and the connection is then made to port 0.
 			/// </summary>
 			private static int nodePort = 0;
-			private static int id = 0;
+			private static int requestId = 0;
 			private static ServerConnection connection = null;
 
 			private static int gameServerPort_ = 0;
@@ -62,8 +62,8 @@ namespace uZone
 				{
 					StartupArgs connInfo = MessageHelper.ParseStartInfo(message);
 					SetInstanceId(connInfo.Id);
-					id = connInfo.ReqId;
-					nodePort = connInfo.Port2;
+					requestId = connInfo.ReqId;
+					nodePort = connInfo.NodePort;
 					SetGameServerPort(connInfo.ExternalPort);
 				} // if
 
@@ -101,7 +101,7 @@ namespace uZone
 					// Carries the instance and request IDs the node supplied at startup so it can
 					// match this stop to its launch.
 					connection.Send("<message><type>stopping</type><id>" + instanceId + "</id>"
-						+ "<reqid>" + id + "</reqid></message>");
+						+ "<reqid>" + requestId + "</reqid></message>");
 				}
 			}
 
@@ -207,7 +207,7 @@ namespace uZone
 			/// </summary>
 			private static void OnConnect() {
 				string body = "<type>register</type><id>" + instanceId + "</id>";
-				string message = "<message>" + body + "<reqid>" + id + "</reqid></message>";
+				string message = "<message>" + body + "<reqid>" + requestId + "</reqid></message>";
 				connection.Send(message);
 			}
 
