@@ -87,8 +87,7 @@ internal sealed class InstanceClient {
         ThrowIfConnected();
         
         // Create a connection.
-        ServerConnection connection = new ServerConnection(host, port, callback, InternalStep);
-        this.connection = connection;
+        connection = new ServerConnection(host, port, callback, InternalStep);
         
         // Connect
         connection.Connect ();
@@ -165,7 +164,7 @@ internal sealed class InstanceClient {
         {   // Intentionally scoped to avoid later overriding.
             // Distinct keeps the order of first appearance. For example, nodes offering [a, b] and
             // [b, c] give [a, b, c].
-            IEnumerable<string> distinct = (from type in types select type).Distinct();
+            IEnumerable<string> distinct = types.Distinct();
             foreach (string type in distinct) {
                 uniqueTypes.Add(type);
             }
@@ -220,8 +219,7 @@ internal sealed class InstanceClient {
         xmlTextWriter.WriteEndElement();
         xmlTextWriter.WriteEndElement();
         xmlTextWriter.Close();
-        string message = stringWriter.ToString();
-        SendRaw(message);
+        SendRaw(stringWriter.ToString());
         return id;
     }
     

@@ -355,9 +355,6 @@ internal  static class MessageHelper {
     // Decode the start parameters of a game instance from a `<start>` tag.
     public static StartupArgs ParseStartInfo(string startInfo) {
         using (XmlReader xml = XmlReader.Create(new StringReader(startInfo))) {
-            XmlWriterSettings settings = new XmlWriterSettings();
-            settings.Indent = true;
-            
             // Find the root tag. Should happen immediately, anything else is an error which should be caught by the
             // 	parent caller.
             xml.ReadToFollowing("start");

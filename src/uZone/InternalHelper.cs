@@ -65,7 +65,7 @@ namespace uZone
             GameObject node = new GameObject("uZoneInternalHelper");
 
             /// Add internal helper component to game object
-            InternalHelper.instance = node.AddComponent<InternalHelper>() as InternalHelper;
+            InternalHelper.instance = node.AddComponent<InternalHelper>();
 
             /// uZoneInternalHelper is not displayed in the hierarchy
             node.hideFlags = HideFlags.HideInHierarchy | HideFlags.HideInInspector | HideFlags.NotEditable;

@@ -71,11 +71,8 @@ namespace uZone
 				SetCmdArgs(Environment.GetCommandLineArgs());
 
 				// Connect
-				RegisterHandler onConnect = new RegisterHandler(OnConnect);
-
-				ServerEventHandler onMessage = new ServerEventHandler(OnMessage);
 				connection = new ServerConnection("localhost", nodePort,
-					onConnect, onMessage);
+					OnConnect, OnMessage);
 
 				// The register message is sent from OnConnect once this connection is up, not
 				// here.
