@@ -503,7 +503,7 @@ internal sealed class ServerConnection {
             try {
                 // Every message starts with a 2-byte length header, so the first read asks for
                 // exactly 2 bytes.
-                activeSocket.BeginReceive(state.Buffer, 0, 2, 0, ReceiveCallback, state);
+                activeSocket.BeginReceive(state.Buffer, 0, 2, SocketFlags.None, ReceiveCallback, state);
             } catch (Exception e) {
                 Debug.LogError("Error occurred while trying to listen to incoming traffic: " + e);
                 Disconnect();
@@ -530,24 +530,24 @@ internal sealed class ServerConnection {
                         state.BytesReceived = 0;
                         // Determine 'optimal' next read: read 1024 bytes at the time until we get far from "ExpectedSize"
                         int read = state.ExpectedSize < MaxBufferSize ? state.ExpectedSize : MaxBufferSize;
-                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceiveCallback, state);
+                        activeSocket.BeginReceive(state.Buffer, 0, read, SocketFlags.None, ReceiveCallback, state);
                     } else {
                         // Only one header byte arrived, so the second is read into the next slot.
-                        activeSocket.BeginReceive(state.Buffer, state.BytesReceived, 2 - state.BytesReceived, 0, ReceiveCallback, state);
+                        activeSocket.BeginReceive(state.Buffer, state.BytesReceived, 2 - state.BytesReceived, SocketFlags.None, ReceiveCallback, state);
                     }
                 } else if (state.ExpectedSize > 0) {
                     char[] chars = new char[bytesRead];
                     state.Content.Append(chars, 0, state.Decoder.GetChars(state.Buffer, 0, bytesRead, chars, 0));
                     if (state.BytesReceived < state.ExpectedSize) {
                         int read = state.ExpectedSize - state.BytesReceived > MaxBufferSize ? MaxBufferSize : state.ExpectedSize - state.BytesReceived;
-                        activeSocket.BeginReceive(state.Buffer, 0, read, 0, ReceiveCallback, state);
+                        activeSocket.BeginReceive(state.Buffer, 0, read, SocketFlags.None, ReceiveCallback, state);
                     } else {
                         // The body is complete: parse it, queue it, then restart with a fresh
                         // state so Content does not carry over.
                         ServerEvent message = MessageHelper.Parse(state.Content.ToString());
                         Enqueue(message);
                         ReceiveState nextState = new ReceiveState();
-                        activeSocket.BeginReceive(nextState.Buffer, 0, 2, 0, ReceiveCallback, nextState);
+                        activeSocket.BeginReceive(nextState.Buffer, 0, 2, SocketFlags.None, ReceiveCallback, nextState);
                     }
                 } else {
                     Debug.Log("Connection shutdown by uZone.");
@@ -582,7 +582,7 @@ internal sealed class ServerConnection {
         packet[1] = (byte) body.Length;
         Array.Copy(body, 0, packet, 2, body.Length);
         try {
-            activeSocket.BeginSend(packet, 0, packet.Length, 0, SendCallback, activeSocket);
+            activeSocket.BeginSend(packet, 0, packet.Length, SocketFlags.None, SendCallback, activeSocket);
         } catch (Exception e) {
             Debug.LogError("Exception caught trying to send data: " + e);
             Debug.LogError("Request disposed");
