@@ -62,13 +62,13 @@ namespace uZone
             }
 
             /// Create a game object
-            GameObject node = new GameObject("uZoneInternalHelper");
+            GameObject helperObject = new GameObject("uZoneInternalHelper");
 
             /// Add internal helper component to game object
-            InternalHelper.instance = node.AddComponent<InternalHelper>();
+            InternalHelper.instance = helperObject.AddComponent<InternalHelper>();
 
             /// uZoneInternalHelper is not displayed in the hierarchy
-            node.hideFlags = HideFlags.HideInHierarchy | HideFlags.HideInInspector | HideFlags.NotEditable;
+            helperObject.hideFlags = HideFlags.HideInHierarchy | HideFlags.HideInInspector | HideFlags.NotEditable;
         } // EnsureInstance()
 
         internal static void ClearInstance()
